@@ -80,17 +80,15 @@ namespace RSLEWrapper
                 for (currNode = 0; currNode < count; currNode++)
                 {
                     nodeInfos.Add(new SNodeInfo(ndInfo[currNode]));
-                    byte* ndinfotemp;
-                    ndinfotemp = (byte*)(ndInfo + currNode);
                     // Release the native strings held by the node entry
-                    Marshal.FreeHGlobal((IntPtr)(*(int*)(ndinfotemp + 4)));
-                    Marshal.FreeHGlobal((IntPtr)(*(int*)(ndinfotemp + 16)));
-                    Marshal.FreeHGlobal((IntPtr)(*(int*)(ndinfotemp + 12)));
-                    Marshal.FreeHGlobal((IntPtr)(*(int*)(ndinfotemp + 8)));
-                    Marshal.FreeHGlobal((IntPtr)(*(int*)(ndinfotemp + 20)));
-                    Marshal.FreeHGlobal((IntPtr)(*(int*)(ndinfotemp + 28)));
-                    Marshal.FreeHGlobal((IntPtr)(*(int*)(ndinfotemp + 44)));
-                    Marshal.FreeHGlobal((IntPtr)(*(int*)(ndinfotemp + 24)));
+                    Marshal.FreeHGlobal((IntPtr)ndInfo[currNode].Name);
+                    Marshal.FreeHGlobal((IntPtr)ndInfo[currNode].HardwareId);
+                    Marshal.FreeHGlobal((IntPtr)ndInfo[currNode].PrivateAddress);
+                    Marshal.FreeHGlobal((IntPtr)ndInfo[currNode].Address);
+                    Marshal.FreeHGlobal((IntPtr)ndInfo[currNode].DisplayName);
+                    Marshal.FreeHGlobal((IntPtr)ndInfo[currNode].PortLabel);
+                    Marshal.FreeHGlobal((IntPtr)ndInfo[currNode].Path);
+                    Marshal.FreeHGlobal((IntPtr)ndInfo[currNode].Catalog);
                 }
                 // The array itself is freed once, after every entry's strings have been released.
                 // Clearing ndInfo affects only this local copy of the pointer.
@@ -446,13 +444,13 @@ namespace RSLEWrapper
             initialized = false;
             locker = new object();
             resetLocker = new object();
-            // Twelve bytes are allocated and zeroed before Construct runs, so the vector starts
+            // The vector's block is allocated and zeroed before Construct runs, so the vector starts
             // with empty members. If the allocation fails, abandonedCalls stays null, and
             // Removeabandoned tolerates that.
-            std.PointerVector* calls = (std.PointerVector*)LibMSVCR.OperatorNew(12u);
+            std.PointerVector* calls = (std.PointerVector*)LibMSVCR.OperatorNew((uint)sizeof(std.PointerVector));
             if (calls != null)
             {
-                LibMSVCR.ZeroMemory((void*)calls, 12u);
+                LibMSVCR.ZeroMemory((void*)calls, (uint)sizeof(std.PointerVector));
                 abandonedCalls = std.PointerVector.Construct(calls);
             }
             else
@@ -482,6 +480,39 @@ namespace RSLEWrapper
             }
             UninitDtl();
             Removeabandoned();
+        }
+
+        /// <summary>
+        /// Loads the DTL library found beside the assembly and initializes it. Where it cannot be
+        /// loaded or its init fails, initialized stays false and nothing is thrown.
+        /// </summary>
+        private unsafe void InitDtl()
+        {
+            IntPtr library;
+            IntPtr init;
+            if (NativeLibrary.TryLoad("dtl", typeof(BrowseProvider).Assembly, DllImportSearchPath.AssemblyDirectory, out library))
+            {
+                dtlInstance = (HINSTANCE__*)library;
+                if (NativeLibrary.TryGetExport(library, "dtl_init", out init))
+                    initialized = ((delegate* unmanaged<uint>)init)() == 0;
+            }
+        }
+
+        /// <summary>
+        /// Uninitializes the DTL library when it is initialized, then frees it. A second call does nothing.
+        /// </summary>
+        private unsafe void UninitDtl()
+        {
+            if (initialized)
+            {
+                ((delegate* unmanaged<uint>)NativeLibrary.GetExport((IntPtr)dtlInstance, "dtl_uninit"))();
+                initialized = false;
+            }
+            if (dtlInstance != null)
+            {
+                NativeLibrary.Free((IntPtr)dtlInstance);
+                dtlInstance = null;
+            }
         }
 
         //! \fn public Dictionary<string, string> DevicesCipPathCache
@@ -536,6 +567,11 @@ namespace RSLEWrapper
             GC.SuppressFinalize(this);
         }
 
+        ~BrowseProvider()
+        {
+            Dispose(false);
+        }
+
 #endregion CONSTRUCT/DESTRUCT/INITIALIZE/RESET
 
 #region SNODE
@@ -567,6 +603,48 @@ namespace RSLEWrapper
                 // The list  contains sNodeInfo object, which are reference type, updation of
                 // CIP path is good enough to achieve desired result
             }
+        }
+
+        /// <summary>
+        /// Converts a Harmony path (driver\address\port label\address...) to its CIP path
+        /// (address,port,address...), answering from and filling devicesCipPathCache.
+        /// </summary>
+        /// <param name="harmonyPath"></param>
+        /// <returns>The CIP path, or null where the path has none</returns>
+        private string ConvertHarmonyPathToCIPPath(string harmonyPath)
+        {
+            string cipPath;
+            if (string.IsNullOrWhiteSpace(harmonyPath))
+                return null;
+            if (devicesCipPathCache.TryGetValue(harmonyPath, out cipPath))
+                return cipPath;
+
+            // The driver comes first; then the address on it and, for each further hop, a port
+            // label and the address behind that port.
+            string[] segments = harmonyPath.Split('\\');
+            if (segments.Length < 2 || segments.Length % 2 != 0 || Array.IndexOf(segments, "") >= 0)
+                return null;
+
+            List<string> cip = new List<string>();
+            cip.Add(segments[1]);
+            int n;
+            for (n = 2; n < segments.Length; n += 2)
+            {
+                string label = segments[n];
+                uint port;
+                if (string.Equals(label, "Backplane", StringComparison.OrdinalIgnoreCase))
+                    port = 1;
+                else if (label.Length == 1 && label[0] >= 'A' && label[0] <= 'Z')
+                    port = (uint)(label[0] - 'A' + 2);
+                else if (!uint.TryParse(label, System.Globalization.NumberStyles.None, null, out port))
+                    return null;
+                cip.Add(port.ToString());
+                cip.Add(segments[n + 1]);
+            }
+
+            cipPath = string.Join(",", cip);
+            devicesCipPathCache[harmonyPath] = cipPath;
+            return cipPath;
         }
 #endregion
 
