@@ -408,7 +408,7 @@ namespace RSLEWrapper
             // Returns 1 or 0 instead of bool, so callers compare the result against zero.
             return
                 (extendStatus >= 813 && extendStatus <= 818) ||     // Configured and Configured-Exclusive, Configured-Busy, Configured-Credentials-Invalid, Configured-Data-Check-Pending, and Configured-Status-Undefined
-                (extendStatus >= 2448 && extendStatus <= 2325) ? 1 : 0; // Default Exclusive, Default, Default- Status Undefined, Default-Exclusive-Status Undefined, Default-Exclusive-Untrusted-Cert, Default-Exclusive-Untrusted-Cert
+                (extendStatus >= 2325 && extendStatus <= 2448) ? 1 : 0; // Default Exclusive, Default, Default- Status Undefined, Default-Exclusive-Status Undefined, Default-Exclusive-Untrusted-Cert, Default-Exclusive-Untrusted-Cert
         }
 
 
