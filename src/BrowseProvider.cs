@@ -71,35 +71,31 @@ namespace RSLEWrapper
             // The caller hands over ownership of the array and its strings. After this call
             // neither may be touched again. With a count of zero, only the array is freed and an
             // empty list is returned.
-            unsafe
+            List<SNodeInfo> nodeInfos = new List<SNodeInfo>();
+
+            uint currNode;
+            for (currNode = 0; currNode < count; currNode++)
             {
-                List<SNodeInfo> nodeInfos = null;
-                nodeInfos = new List<SNodeInfo>();
-
-                uint currNode;
-                for (currNode = 0; currNode < count; currNode++)
-                {
-                    nodeInfos.Add(new SNodeInfo(ndInfo[currNode]));
-                    // Release the native strings held by the node entry
-                    Marshal.FreeHGlobal((IntPtr)ndInfo[currNode].Name);
-                    Marshal.FreeHGlobal((IntPtr)ndInfo[currNode].HardwareId);
-                    Marshal.FreeHGlobal((IntPtr)ndInfo[currNode].PrivateAddress);
-                    Marshal.FreeHGlobal((IntPtr)ndInfo[currNode].Address);
-                    Marshal.FreeHGlobal((IntPtr)ndInfo[currNode].DisplayName);
-                    Marshal.FreeHGlobal((IntPtr)ndInfo[currNode].PortLabel);
-                    Marshal.FreeHGlobal((IntPtr)ndInfo[currNode].Path);
-                    Marshal.FreeHGlobal((IntPtr)ndInfo[currNode].Catalog);
-                }
-                // The array itself is freed once, after every entry's strings have been released.
-                // Clearing ndInfo affects only this local copy of the pointer.
-                if (ndInfo != null)
-                {
-                    Marshal.FreeHGlobal((IntPtr)(void*)ndInfo);
-                    ndInfo = null;
-                }
-
-                return nodeInfos;
+                nodeInfos.Add(new SNodeInfo(ndInfo[currNode]));
+                // Release the native strings held by the node entry
+                Marshal.FreeHGlobal((IntPtr)ndInfo[currNode].Name);
+                Marshal.FreeHGlobal((IntPtr)ndInfo[currNode].HardwareId);
+                Marshal.FreeHGlobal((IntPtr)ndInfo[currNode].PrivateAddress);
+                Marshal.FreeHGlobal((IntPtr)ndInfo[currNode].Address);
+                Marshal.FreeHGlobal((IntPtr)ndInfo[currNode].DisplayName);
+                Marshal.FreeHGlobal((IntPtr)ndInfo[currNode].PortLabel);
+                Marshal.FreeHGlobal((IntPtr)ndInfo[currNode].Path);
+                Marshal.FreeHGlobal((IntPtr)ndInfo[currNode].Catalog);
             }
+            // The array itself is freed once, after every entry's strings have been released.
+            // Clearing ndInfo affects only this local copy of the pointer.
+            if (ndInfo != null)
+            {
+                Marshal.FreeHGlobal((IntPtr)ndInfo);
+                ndInfo = null;
+            }
+
+            return nodeInfos;
         }
 
         //! \fn public static List<string> PropertiesNames()
@@ -127,8 +123,7 @@ namespace RSLEWrapper
         {
             // This order is the order callers see the property names in. It differs slightly from
             // the insertion order in PropertiesBag, where HardwareID comes before DownStreamPort.
-            List<string> properties = null;
-            properties = new List<string>();
+            List<string> properties = new List<string>();
             properties.Add(TypeName);
             properties.Add(AddressName);
             properties.Add(PrivateAddressName);
@@ -158,8 +153,7 @@ namespace RSLEWrapper
         {
             // Dictionary.Add throws on a duplicate key, so every name constant used here must stay
             // distinct.
-            Dictionary<string, object> output = null;
-            output = new Dictionary<string, object>();
+            Dictionary<string, object> output = new Dictionary<string, object>();
             output.Add(TypeName, Type);
             output.Add(AddressName, Address);
             output.Add(PrivateAddressName, PrivateAddress);
@@ -173,7 +167,7 @@ namespace RSLEWrapper
             output.Add(IsIncomingPortName, IsIncomingPort);
             output.Add(PathName, Path);
             output.Add(CIPPathName, CIPPath);
-            output.Add(OidName, (object)OID);
+            output.Add(OidName, OID);
             output.Add(SerialNumberName, SerialNumber);
             output.Add(IconName, Icon);
 
@@ -332,7 +326,7 @@ namespace RSLEWrapper
         {
             // The length is capped at int.MaxValue - 1, so that len + 1 can still fit in an int
             // for the allocation.
-            int len = (int)LibMSVCR.strnlen(str, (uint)(int.MaxValue - 1));
+            int len = (int)LibMSVCR.strnlen(str, int.MaxValue - 1);
             // The copy is allocated with the C runtime malloc. The caller owns it and must release
             // it with the matching runtime free, not with Marshal.FreeHGlobal.
             sbyte* ret = (sbyte*)LibMSVCR.malloc((uint)(len + 1));
@@ -341,7 +335,7 @@ namespace RSLEWrapper
             // not the source's null.
             ret[len] = 0;
 
-            LibMSVCR.memcpy((void*)ret, (uint)(len + 1), (void*)str, (uint)len);
+            LibMSVCR.memcpy(ret, (uint)(len + 1), str, (uint)len);
 
             return ret;
         }
@@ -450,7 +444,7 @@ namespace RSLEWrapper
             std.PointerVector* calls = (std.PointerVector*)LibMSVCR.OperatorNew((uint)sizeof(std.PointerVector));
             if (calls != null)
             {
-                LibMSVCR.ZeroMemory((void*)calls, (uint)sizeof(std.PointerVector));
+                LibMSVCR.ZeroMemory(calls, (uint)sizeof(std.PointerVector));
                 abandonedCalls = std.PointerVector.Construct(calls);
             }
             else
