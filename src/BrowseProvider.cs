@@ -461,15 +461,14 @@ namespace RSLEWrapper
         /// leaks.
         /// </summary>
         /// <param name="disposing"></param>
-        [System.Runtime.ExceptionServices.HandleProcessCorruptedStateExceptions]
-        protected virtual void Dispose([MarshalAs(UnmanagedType.U1)] bool disposing)
+        protected virtual void Dispose(bool disposing)
         {
             // Both paths do the same work because only native resources are released here. Uninit
             // comes before the abandoned-call vector is removed.
             if (disposing)
             {
                 UninitDtl();
-            Removeabandoned();
+                Removeabandoned();
                 return;
             }
             UninitDtl();
